@@ -43,9 +43,8 @@ namespace ZaldeBex
                     case "Args": c.Args = val; break;
                     case "WorkingDir": c.WorkingDir = val; break;
                     case "LogFile": c.LogFile = val; break;
-                    // A value that does not parse sets 0, meaning no restart delay, not the 3000
-                    // default.
-                    case "RestartDelayMs": int.TryParse(val, out c.RestartDelayMs); break;
+                    // A value that does not parse keeps the 3000 default.
+                    case "RestartDelayMs": int d; if (int.TryParse(val, out d)) c.RestartDelayMs = d; break;
                 }
             }
             if (c.Exe == "") throw new Exception("Exe is required");
