@@ -118,9 +118,9 @@ namespace ZaldeBex
                 {
                     try
                     {
-                        // A rollback that finds the target locked sets _rollbackPending again
-                        // itself, so clearing it here does not lose the retry.
-                        if (_rollbackPending) { RestoreRollback(); _rollbackPending = false; }
+                        // Cleared before the call: a rollback that finds the target locked sets
+                        // _rollbackPending again itself, so the retry is not lost.
+                        if (_rollbackPending) { _rollbackPending = false; RestoreRollback(); }
                         else TryApplyPending();
                     }
                     catch (Exception ue) { Log("apply boundary error: " + ue.Message); }
