@@ -125,6 +125,8 @@ namespace ZaldeBex
                     }
                     catch (Exception ue) { Log("apply boundary error: " + ue.Message); }
                 }
+                // A stop during the boundary (verify, locked-file wait) must not start a new child.
+                if (_stopping) break;
 
                 try
                 {
