@@ -143,6 +143,7 @@ namespace ZaldeBex
                     foreach (KeyValuePair<string, string> kv in _cfg.Env)
                         psi.EnvironmentVariables[kv.Key] = kv.Value;
 
+                    if (_child != null) _child.Dispose();   // the previous, exited child
                     _child = new Process();
                     _child.StartInfo = psi;
                     _child.OutputDataReceived += delegate(object s, DataReceivedEventArgs e) { if (e.Data != null) AppendRaw(e.Data); };
