@@ -289,9 +289,11 @@ namespace ZaldeBex
                 psi.UseShellExecute = false;
                 psi.CreateNoWindow = true;
                 psi.WorkingDirectory = AppDir();
-                Process p = Process.Start(psi);
-                if (!p.WaitForExit(30000)) { try { p.Kill(); } catch { } return false; }
-                return p.ExitCode == 0;
+                using (Process p = Process.Start(psi))
+                {
+                    if (!p.WaitForExit(30000)) { try { p.Kill(); } catch { } return false; }
+                    return p.ExitCode == 0;
+                }
             }
             catch (Exception ex) { Log("verify error: " + ex.Message); return false; }
         }
