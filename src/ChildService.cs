@@ -23,7 +23,7 @@ namespace ZaldeBex
         private const string UV_VERIFY_SCRIPT =
           "const c=require('crypto'),f=require('fs');" +
           "const b=f.readFileSync(process.argv[1]);const sig=f.readFileSync(process.argv[2],'utf8').trim();const sha=process.argv[3];" +
-          "const PK='MpzBBHyed4vhZU+tdVkBb8loN5of02/cKQbDN763GDY=';" +
+          "const PK='" + UV_UPDATE_PUBKEY_B64 + "';" +
           "if(c.createHash('sha256').update(b).digest('hex')!==sha)process.exit(1);" +
           "const raw=Buffer.from(PK,'base64');const der=Buffer.concat([Buffer.from('302a300506032b6570032100','hex'),raw]);" +
           "const key=c.createPublicKey({key:der,format:'der',type:'spki'});" +
